@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Selbedex.Player.Setup.Engine;
+using Selbedex.Player.Setup.Ui;
+
+namespace Selbedex.Player.Setup;
+
+internal static class Program
+{
+    private const string Usage =
+        "SELBEDEX-Player-Setup.exe [--silent] [--server URL] [--no-autostart] [--no-kiosk] [--no-shortcut]\n" +
+        "                          [--kiosk-user NAME --kiosk-password PASS] [--no-start]\n" +
+        "SELBEDEX-Player-Setup.exe --uninstall [--silent] [--purge-data]\n" +
+        "Журнал: %ProgramData%\\SELBEDEX\\Setup\\setup.log. Коды выхода: 0 — успех, 1 — ошибка,\n" +
+        "2 — неверные параметры, 3 — нет прав администратора, 4 — установщик повреждён.";
+
+    /// <summary>
+    /// Avalonia on Windows needs a single-threaded apartment on the UI thread.
+    /// </summary>
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        var (options, parseError) = CommandLine.Parse(args);
+        // Silent mode is detected from the raw arguments as well, so a failed parse can still
+        // honour it. Any prefix of dashes or slashes and any letter case are accepted.
+        bool silent = args.Any(a =>
+        {
+            string t = a.TrimStart('-', '/').ToLowerInvariant();
+            return t == "silent" || t == "s" || t == "quiet" || t == "q" || t == "verysilent";
+        });
+        // Options are null only when parsing failed. The fallback is a default install that keeps
+        // only the silent flag.
+        options ??= new SetupOptions { Silent = silent };
+
+        using SetupContext ctx = SetupContext.Create(options, Environment.ProcessPath);
+        // Если разбор аргументов не удался — это установка по умолчанию, но с ошибкой:
+        // пишем её в журнал, а тихий режим откажет внятным кодом выхода 2.
+        if (parseError is not null)
+        {
+            ctx.Log.Error(parseError + "\n" + Usage);
+            if (options.Silent)
+            {
+                return (int)ExitCode.BadArguments;
+            }
+        }
+        if (options.ExtractTo is not null)
+        {
+            return Extract(ctx, options.ExtractTo);
+        }
+        // A silent run with bad arguments has already returned at this point. This check only
+        // guards the case where the parse succeeded.
+        if (options.Silent && parseError is null)
+        {
+            return SilentRunner.Run(ctx);
+        }
+
+        SetupApp.Context = ctx;
+        // The GUI receives the parse error together with the usage text, so it can show them
+        // instead of quietly running a default install.
+        SetupApp.StartupError = parseError is null ? null : parseError + "\n\n" + Usage;
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        // The exit code is whatever the setup window stored before the Avalonia lifetime ended.
+        return SetupApp.ExitCode;
+    }
+
+    // Вытащить полезную нагрузку в каталог; контейнер проверяется.
+    private static int Extract(SetupContext ctx, string dir)
+    {
+        try
+        {
+            if (ctx.Payload is null)
+            {
+                ctx.Log.Error(ctx.PayloadError ?? "no payload");
+                Console.Error.WriteLine(ctx.PayloadError ?? "no payload");
+                return (int)ExitCode.CorruptBootstrapper;
+            }
+
+            // The payload is verified before extraction, so a damaged payload ends in the catch
+            // block with Failure and nothing is written.
+            ctx.Payload.Verify();
+            ctx.Payload.ExtractTo(dir);
+            Console.WriteLine($"payload {ctx.Payload.Version}: sha256 ok, {ctx.Payload.UncompressedBytes} bytes extracted to {dir}; " +
+                              $"stub {ctx.Payload.Location.StubLength} bytes");
+            return (int)ExitCode.Success;
+        }
+        catch (Exception ex)
+        {
+            ctx.Log.Error("extract failed", ex);
+            Console.Error.WriteLine(ex);
+            return (int)ExitCode.Failure;
+        }
+    }
+
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<SetupApp>()
+            .UsePlatformDetect()
+            .WithInterFont()
+            .LogToTrace();
+}
