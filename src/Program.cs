@@ -74,22 +74,22 @@ internal static class Program
             {
                 ctx.Log.Error(ctx.PayloadError ?? "no payload");
                 Console.Error.WriteLine(ctx.PayloadError ?? "no payload");
-                return (int)ExitCode.CorruptBootstrapper;
+                return (int)ExitCode.PayloadMissing;
             }
 
             // The payload is verified before extraction, so a damaged payload ends in the catch
-            // block with Failure and nothing is written.
+            // block with Failed and nothing is written.
             ctx.Payload.Verify();
             ctx.Payload.ExtractTo(dir);
             Console.WriteLine($"payload {ctx.Payload.Version}: sha256 ok, {ctx.Payload.UncompressedBytes} bytes extracted to {dir}; " +
                               $"stub {ctx.Payload.Location.StubLength} bytes");
-            return (int)ExitCode.Success;
+            return (int)ExitCode.Ok;
         }
         catch (Exception ex)
         {
             ctx.Log.Error("extract failed", ex);
             Console.Error.WriteLine(ex);
-            return (int)ExitCode.Failure;
+            return (int)ExitCode.Failed;
         }
     }
 

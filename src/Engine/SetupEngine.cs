@@ -234,7 +234,7 @@ public sealed class SetupEngine
             Path: _layout.ShortcutPath,
             Target: _layout.GuardExe,
             Arguments: "--admin",
-            WorkingDir: _layout.GuardDir,
+            WorkingDirectory: _layout.GuardDir,
             IconPath: _layout.UninstallerExe,
             Description: "Открыть панель настройки SELBEDEX Player"));
         _log.Info("shortcut -> " + _layout.ShortcutPath);

@@ -9,7 +9,7 @@ public sealed record SetupOptions
     public bool Silent { get; init; } = false;
     public bool Uninstall { get; init; } = false;
 
-    public string ServerUrl { get; init; } = "https://device.signage-server.example/";
+    public string ServerUrl { get; init; } = Product.DefaultServerUrl;
 
     public bool Autostart { get; init; } = true;
     public bool Kiosk { get; init; } = true;

@@ -1,5 +1,9 @@
 namespace Selbedex.Player.Setup.Engine;
 
+/// <summary>How a run ended: warnings for the done screen, whether the player runs now, and whether
+/// kiosk settings wait for a reboot to take effect.</summary>
+public sealed record SetupResult(IReadOnlyList<string> Warnings, bool PlayerStarted, bool RebootRecommended);
+
 /// <summary>A step failed in a way the operator can act on (no space, protected folder...).</summary>
 public sealed class SetupException : Exception
 {

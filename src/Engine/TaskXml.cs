@@ -11,7 +11,7 @@ public static class TaskXml
 
     /// <summary>Задача сторожа плеера: запуск при входе в систему (пользователя киоска или любого
     /// из группы «Пользователи»), перезапуск при сбое каждую минуту</summary>
-    public static string Guard(string guardExe, string? kioskUser)
+    public static string Guard(string guardExe, string? kioskUser = null)
     {
         // A blank user name is treated like none, falling back to the Users group principal below.
         var hasUser = !string.IsNullOrWhiteSpace(kioskUser);

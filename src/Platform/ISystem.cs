@@ -13,11 +13,13 @@ public sealed record CommandResult(int ExitCode, string Output)
 /// <summary>
 /// Доступ установщика к операционной системе.
 /// Фазы установки зависят только от этого контракта.
+/// Registry keys are full paths starting with the hive, as in Product.ArpKey.
 /// </summary>
 public interface ISystem
 {
     bool IsAdministrator();
     /// <summary>true, если процесс выполняется от имени SYSTEM.</summary>
+    /// <remarks>True for the NT AUTHORITY\SYSTEM token.</remarks>
     bool IsLocalSystem();
     /// <summary>
     /// The dry-run implementation always returns the fixed name "DRYRUN-PC".
@@ -25,10 +27,11 @@ public interface ISystem
     string MachineName { get; }
 
     /// <summary>Выполняет программу и возвращает код выхода и вывод.</summary>
-    CommandResult Run(string exe, IReadOnlyList<string> args);
+    CommandResult Run(string exe, params IReadOnlyList<string> args);
 
     /// <summary>
     /// The process is identified by name only, not by path.
+    /// Takes a process name such as Product.GuardProcess, not an executable file name.
     /// </summary>
     void KillProcesses(string name);
     /// <summary>Старт процесса без ожидания.</summary>
@@ -77,6 +80,7 @@ public interface ISystem
 }
 
 /// <summary>
+/// Value type that SetRegistryValue writes.
 /// This gives the expected value type for each kind: String and ExpandString take string,
 /// MultiString takes string[], DWord takes int, Binary takes byte[].
 /// </summary>

@@ -272,7 +272,7 @@ public sealed class SetupWindow : Window
         };
         // A non-default URL or a configured auto-login must not be
         // invisible — open the section on re-install.
-        if (o.ServerUrl != SetupOptions.ProductionServerUrl || o.KioskUser is not null)
+        if (o.ServerUrl != Product.DefaultServerUrl || o.KioskUser is not null)
             advanced.IsExpanded = true;
         // The expander opens below the fold; scroll once after it has been
         // measured so its content is in view.
