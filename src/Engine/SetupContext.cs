@@ -25,8 +25,8 @@ public sealed class SetupContext : IDisposable
         catch (Exception e) when (e is PayloadException or IOException or UnauthorizedAccessException)
         {
             PayloadError = e.Message;
+            Log.Info("no usable payload: " + PayloadError);
         }
-        if (PayloadError is not null) Log.Info("no usable payload: " + PayloadError);
     }
 
     public static SetupContext Create(SetupOptions options, string? processPath) => new(options, processPath);

@@ -19,9 +19,10 @@ public sealed class Sandbox : IDisposable
     public string Pack(int code = 100)
     {
         var payload = Path.Combine(Root, "payload-" + code);
-        foreach (var file in Directory.GetFiles(StubsPayload(), "*", SearchOption.AllDirectories))
+        var from = StubsPayload();
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
         {
-            var to = Path.Combine(payload, Path.GetRelativePath(StubsPayload(), file));
+            var to = Path.Combine(payload, Path.GetRelativePath(from, file));
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
             File.Copy(file, to, true);
         }
