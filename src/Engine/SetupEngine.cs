@@ -40,33 +40,48 @@ public sealed class SetupEngine
                   $"server {o.ServerUrl}, autostart {o.Autostart}, kiosk {o.Kiosk}, shortcut {o.Shortcut}, auto-logon {(o.AutoLogon ? o.KioskUser : "no")}, machine {_sys.MachineName}");
         var track = new Tracker(plan.Steps, progress);
         var started = false;
+        var stopped = false;
 
-        foreach (var step in plan.Steps)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            track.Begin(step);
-            _log.Info("--- " + InstallPlan.StepTitle(step));
-            switch (step)
+            foreach (var step in plan.Steps)
             {
-                case SetupStep.Stop:
-                    Stop();
-                    break;
-                case SetupStep.Copy:
-                    Copy(o, payload, track.Sub, ct);
-                    break;
-                case SetupStep.Autostart:
-                    Autostart(o);
-                    break;
-                case SetupStep.Computer:
-                    Computer(o, track.Sub);
-                    break;
-                case SetupStep.Launch:
-                    started = Launch(o);
-                    break;
-                default:
-                    throw new InvalidOperationException($"step {step} is not an install step");
+                ct.ThrowIfCancellationRequested();
+                track.Begin(step);
+                _log.Info("--- " + InstallPlan.StepTitle(step));
+                switch (step)
+                {
+                    case SetupStep.Stop:
+                        stopped = true;
+                        Stop();
+                        break;
+                    case SetupStep.Copy:
+                        Copy(o, payload, track.Sub, ct);
+                        break;
+                    case SetupStep.Autostart:
+                        Autostart(o);
+                        break;
+                    case SetupStep.Computer:
+                        Computer(o, track.Sub);
+                        break;
+                    case SetupStep.Launch:
+                        started = Launch(o);
+                        break;
+                    default:
+                        throw new InvalidOperationException($"step {step} is not an install step");
+                }
+                track.End();
             }
-            track.End();
+        }
+        catch when (stopped)
+        {
+            // A failed or cancelled run turns the guard that Stop disabled back on, so the installed player runs again.
+            if (TaskExists("SELBEDEX Player Guard"))
+            {
+                Schtasks("/Change", "/TN", "SELBEDEX Player Guard", "/ENABLE");
+                if (!_sys.IsLocalSystem()) Schtasks("/Run", "/TN", "SELBEDEX Player Guard");
+            }
+            throw;
         }
 
         _log.Info($"=== install done; player started: {started}; warnings: {_warnings.Count}");

@@ -173,7 +173,7 @@ public sealed class DryRunSystem : ISystem
             Users = Users.ToDictionary(p => p.Key, p => p.Value),
         };
         // Callers hold _lock, which keeps collections stable during the snapshot.
-        Directory.CreateDirectory(Path.GetDirectoryName(_stateFile)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_stateFile))!);
         File.WriteAllText(_stateFile, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
     }
 

@@ -93,4 +93,31 @@ public class SilentTests
         Assert.Equal(SetupMode.Upgrade, plan.Mode);
         Assert.Contains("Установлена версия 1.0.0. Обновить до 2.0.0", plan.Headline);
     }
+
+    [Fact]
+    public void A_failed_upgrade_turns_the_stopped_guard_back_on()
+    {
+        using var s = new Sandbox();
+        Assert.Equal(ExitCode.Ok, Setup("--silent", "--no-kiosk", "--payload", s.Pack(), "--dry-run", s.DryRun));
+        var broken = s.Pack(200);
+        Sandbox.Damage(broken);
+
+        Assert.Equal(ExitCode.PayloadMissing, Setup("--silent", "--no-kiosk", "--payload", broken, "--dry-run", s.DryRun));
+        var log = File.ReadAllText(s.Layout.SetupLog);
+        var after = log[log.LastIndexOf("/DISABLE", StringComparison.Ordinal)..];
+        Assert.Contains("/Change /TN \"SELBEDEX Player Guard\" /ENABLE -> exit 0", after);
+        Assert.Contains("/Run /TN \"SELBEDEX Player Guard\" -> exit 0", after);
+    }
+
+    [Fact]
+    public void Dry_run_state_file_may_be_a_plain_file_name()
+    {
+        var name = $"dry-run-state-{Guid.NewGuid():N}.json";
+        try
+        {
+            new DryRunSystem(null, name).CreateLocalUser("kiosk", "secret");
+            Assert.True(new DryRunSystem(null, name).CheckPassword("kiosk", "secret"));
+        }
+        finally { File.Delete(name); }
+    }
 }
