@@ -27,8 +27,8 @@ public sealed class InstallLayout(string programFiles, string programData, strin
     public string VendorDir => Path.Combine(ProgramFiles, "SELBEDEX");
     public string ProductDir => Path.Combine(VendorDir, "Player");
     public string GuardDir => Path.Combine(ProductDir, "guard");
-    public string GuardExe => Path.Combine(GuardDir, "Selbedex.Player.Guard.exe");
-    public string UninstallerExe => Path.Combine(ProductDir, "SELBEDEX-Player-Setup.exe");
+    public string GuardExe => Path.Combine(GuardDir, Product.GuardExeName);
+    public string UninstallerExe => Path.Combine(ProductDir, Product.SetupExeName);
 
     // ---- data - %ProgramData%\SELBEDEX\Player
     public string DataVendorDir => Path.Combine(ProgramData, "SELBEDEX");
@@ -51,7 +51,7 @@ public sealed class InstallLayout(string programFiles, string programData, strin
     /// <summary>
     /// The shortcut name is in Russian and is matched exactly by anything that deletes it.
     /// </summary>
-    public string ShortcutPath => Path.Combine(PublicDesktop, "Настройки SELBEDEX.lnk");
+    public string ShortcutPath => Path.Combine(PublicDesktop, Product.ShortcutName);
 
     /// <summary>
     /// Version folders are named by the numeric code in invariant culture, e.g. code 1234 gives

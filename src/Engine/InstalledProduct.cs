@@ -13,10 +13,9 @@ public sealed record InstalledProduct(bool Present, int? Code, string? Name, boo
 
     public static InstalledProduct Detect(InstallLayout layout, ISystem sys)
     {
-        const string uninstallKey = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\SELBEDEX Player";
         var msi = MsiDetect.IsInstalled(sys);
-        var version = sys.GetRegistryValue(uninstallKey, "DisplayVersion") as string;
-        var code = sys.GetRegistryValue(uninstallKey, "SelbedexVersionCode") as int?;
+        var version = sys.GetRegistryValue(Product.ArpKey, "DisplayVersion") as string;
+        var code = sys.GetRegistryValue(Product.ArpKey, "SelbedexVersionCode") as int?;
         // Any one of the MSI record, the registry version or the guard executable is enough to
         // count as installed.
         if (!msi && version == null && !File.Exists(layout.GuardExe)) return None;
@@ -38,7 +37,7 @@ public sealed record InstalledProduct(bool Present, int? Code, string? Name, boo
         // Last resort: the highest version folder that actually holds the player executable.
         if (have == null && Directory.Exists(layout.AppRoot))
             have = Directory.GetDirectories(layout.AppRoot).Select(VersionInfo.ReadDir).OfType<VersionInfo>()
-                .Where(x => File.Exists(Path.Combine(layout.VersionDir(x.Code), "Selbedex.Player.exe"))).OrderByDescending(x => x.Code).FirstOrDefault();
+                .Where(x => File.Exists(Path.Combine(layout.VersionDir(x.Code), Product.PlayerExeName))).OrderByDescending(x => x.Code).FirstOrDefault();
 
         // Present stays true even when no version is found, which the plan treats as an upgrade.
         return new(true, have?.Code, have?.Name, msi);

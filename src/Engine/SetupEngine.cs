@@ -76,10 +76,10 @@ public sealed class SetupEngine
         catch when (stopped)
         {
             // A failed or cancelled run turns the guard that Stop disabled back on, so the installed player runs again.
-            if (TaskExists("SELBEDEX Player Guard"))
+            if (TaskExists(Product.GuardTaskName))
             {
-                Schtasks("/Change", "/TN", "SELBEDEX Player Guard", "/ENABLE");
-                if (!_sys.IsLocalSystem()) Schtasks("/Run", "/TN", "SELBEDEX Player Guard");
+                Schtasks("/Change", "/TN", Product.GuardTaskName, "/ENABLE");
+                if (!_sys.IsLocalSystem()) Schtasks("/Run", "/TN", Product.GuardTaskName);
             }
             throw;
         }
@@ -93,13 +93,13 @@ public sealed class SetupEngine
     {
         // Disabling before ending keeps the task's restart-on-failure from relaunching the guard
         // while its files are being replaced; the guard is stopped before the player.
-        if (TaskExists("SELBEDEX Player Guard"))
+        if (TaskExists(Product.GuardTaskName))
         {
-            Schtasks("/Change", "/TN", "SELBEDEX Player Guard", "/DISABLE"); // so it does not relaunch
-            Schtasks("/End", "/TN", "SELBEDEX Player Guard");
+            Schtasks("/Change", "/TN", Product.GuardTaskName, "/DISABLE"); // so it does not relaunch
+            Schtasks("/End", "/TN", Product.GuardTaskName);
         }
-        _sys.KillProcesses("Selbedex.Player.Guard");
-        _sys.KillProcesses("Selbedex.Player");
+        _sys.KillProcesses(Product.GuardProcess);
+        _sys.KillProcesses(Product.PlayerProcess);
         // The two-second pause gives killed processes time to release file handles, so the replace
         // steps that follow do not hit sharing violations.
         _sys.Sleep(TimeSpan.FromSeconds(2)); // let file handles release
@@ -167,8 +167,8 @@ public sealed class SetupEngine
         // version folder, not the data folder or other versions.
         var size = FileOps.DirSize(_layout.ProductDir) + FileOps.DirSize(_layout.VersionDir(version));
         foreach (var v in Arp.Values(_layout, payload.Version, size, DateTime.Now))
-            _sys.SetRegistryValue(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\SELBEDEX Player", v.Name, v.Value, v.Kind);
-        _log.Info(@"registered in Apps & features: HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\SELBEDEX Player");
+            _sys.SetRegistryValue(Product.ArpKey, v.Name, v.Value, v.Kind);
+        _log.Info("registered in Apps & features: " + Product.ArpKey);
 
         if (o.Shortcut) CreateAdminShortcut();
         else if (File.Exists(_layout.ShortcutPath)) FileOps.DeleteFile(_layout.ShortcutPath, _sys);
@@ -211,7 +211,7 @@ public sealed class SetupEngine
         Directory.CreateDirectory(_layout.DataRoot);
         // S-1-5-32-545 is BUILTIN\Users; (OI)(CI)M gives Modify to files and subfolders, /T
         // applies it to the existing tree, and /C keeps going past per-file errors.
-        var r = _sys.Run("icacls.exe", _layout.DataRoot, "/grant", "*S-1-5-32-545:(OI)(CI)M", "/T", "/C", "/Q");
+        var r = _sys.Run("icacls.exe", _layout.DataRoot, "/grant", $"*{Product.UsersSid}:(OI)(CI)M", "/T", "/C", "/Q");
         if (!r.Ok)
             throw new SetupException(
                 "Не удалось выдать права на папку данных плеера (icacls). Подробности — в журнале.");
@@ -261,11 +261,11 @@ public sealed class SetupEngine
         {
             // Switching autostart off removes a task left by an earlier install, so the guard no
             // longer starts at logon.
-            if (TaskExists("SELBEDEX Player Guard")) Schtasks("/Delete", "/TN", "SELBEDEX Player Guard", "/F");
+            if (TaskExists(Product.GuardTaskName)) Schtasks("/Delete", "/TN", Product.GuardTaskName, "/F");
             _log.Info("autostart disabled by user: no scheduled task");
             return;
         }
-        RegisterTask("SELBEDEX Player Guard", TaskXml.Guard(_layout.GuardExe), fatal: true);
+        RegisterTask(Product.GuardTaskName, TaskXml.Guard(_layout.GuardExe), fatal: true);
         _log.Info("task 'SELBEDEX Player Guard' registered: at logon of any user (BUILTIN\\Users), highest privileges, restart every 1 min, no time limit");
     }
 
@@ -349,7 +349,7 @@ public sealed class SetupEngine
                 var systemRoot = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 // If the Windows folder cannot be resolved, C:\Windows is used. This task is
                 // non-fatal, unlike the guard task.
-                RegisterTask("SELBEDEX Time Resync", TaskXml.TimeResync(systemRoot is { Length: > 0 } sr ? sr : @"C:\Windows", DateTime.Now), fatal: false);
+                RegisterTask(Product.TimeTaskName, TaskXml.TimeResync(systemRoot is { Length: > 0 } sr ? sr : @"C:\Windows", DateTime.Now), fatal: false);
                 _log.Info("  task 'SELBEDEX Time Resync' registered (at startup +2 min, every 6 h)");
                 return true;
             case KioskAutoLogon l:
@@ -418,7 +418,7 @@ public sealed class SetupEngine
         // settings; otherwise it is started directly without waiting.
         if (o.Autostart)
         {
-            var r = Schtasks("/Run", "/TN", "SELBEDEX Player Guard");
+            var r = Schtasks("/Run", "/TN", Product.GuardTaskName);
             if (r.Ok) return true;
             Warn("Плеер не запустился сейчас — он запустится при следующем входе в Windows");
             return false;
@@ -445,10 +445,10 @@ public sealed class SetupEngine
         track.End();
 
         track.Begin(SetupStep.Unregister);
-        foreach (var task in new[] { "SELBEDEX Player Guard", "SELBEDEX Time Resync" })
+        foreach (var task in new[] { Product.GuardTaskName, Product.TimeTaskName })
             BestEffort("delete task " + task, () => { if (TaskExists(task)) Schtasks("/Delete", "/TN", task, "/F"); });
         BestEffort("remove Apps & features entry",
-            () => _sys.DeleteRegistryKey(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\SELBEDEX Player"));
+            () => _sys.DeleteRegistryKey(Product.ArpKey));
         track.End();
 
         track.Begin(SetupStep.RemoveFiles);

@@ -151,7 +151,7 @@ public static class TaskXml
     private static string Wrap(string description, string triggers, string principal, string settings, string actions)
         => $"""
             <?xml version="1.0" encoding="UTF-16"?>
-            <Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
+            <Task version="1.2" xmlns="{Ns}">
               <RegistrationInfo>
                 <Author>CYROTRA</Author>
                 <Description>{X(description)}</Description>
