@@ -9,13 +9,6 @@ namespace Selbedex.Player.Setup;
 
 internal static class Program
 {
-    private const string Usage =
-        "SELBEDEX-Player-Setup.exe [--silent] [--server URL] [--no-autostart] [--no-kiosk] [--no-shortcut]\n" +
-        "                          [--kiosk-user NAME --kiosk-password PASS] [--no-start]\n" +
-        "SELBEDEX-Player-Setup.exe --uninstall [--silent] [--purge-data]\n" +
-        "Журнал: %ProgramData%\\SELBEDEX\\Setup\\setup.log. Коды выхода: 0 — успех, 1 — ошибка,\n" +
-        "2 — неверные параметры, 3 — нет прав администратора, 4 — установщик повреждён.";
-
     /// <summary>
     /// Avalonia on Windows needs a single-threaded apartment on the UI thread.
     /// </summary>
@@ -39,10 +32,10 @@ internal static class Program
         // пишем её в журнал, а тихий режим откажет внятным кодом выхода 2.
         if (parseError is not null)
         {
-            ctx.Log.Error(parseError + "\n" + Usage);
+            ctx.Log.Error(parseError + "\n" + CommandLine.Usage);
             if (options.Silent)
             {
-                return (int)ExitCode.BadArguments;
+                return ExitCode.BadArguments;
             }
         }
         if (options.ExtractTo is not null)
@@ -59,7 +52,7 @@ internal static class Program
         SetupApp.Context = ctx;
         // The GUI receives the parse error together with the usage text, so it can show them
         // instead of quietly running a default install.
-        SetupApp.StartupError = parseError is null ? null : parseError + "\n\n" + Usage;
+        SetupApp.StartupError = parseError is null ? null : parseError + "\n\n" + CommandLine.Usage;
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         // The exit code is whatever the setup window stored before the Avalonia lifetime ended.
         return SetupApp.ExitCode;
@@ -74,7 +67,7 @@ internal static class Program
             {
                 ctx.Log.Error(ctx.PayloadError ?? "no payload");
                 Console.Error.WriteLine(ctx.PayloadError ?? "no payload");
-                return (int)ExitCode.PayloadMissing;
+                return ExitCode.PayloadMissing;
             }
 
             // The payload is verified before extraction, so a damaged payload ends in the catch
@@ -83,13 +76,13 @@ internal static class Program
             ctx.Payload.ExtractTo(dir);
             Console.WriteLine($"payload {ctx.Payload.Version}: sha256 ok, {ctx.Payload.UncompressedBytes} bytes extracted to {dir}; " +
                               $"stub {ctx.Payload.Location.StubLength} bytes");
-            return (int)ExitCode.Ok;
+            return ExitCode.Ok;
         }
         catch (Exception ex)
         {
             ctx.Log.Error("extract failed", ex);
             Console.Error.WriteLine(ex);
-            return (int)ExitCode.Failed;
+            return ExitCode.Failed;
         }
     }
 

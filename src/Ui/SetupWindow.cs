@@ -621,7 +621,7 @@ public sealed class SetupWindow : Window
     {
         // Only failures set the process exit code to 1. Nothing here resets it, so a later
         // successful screen does not clear it.
-        if (failed) SetupApp.ExitCode = 1;
+        if (failed) SetupApp.ExitCode = ExitCode.Failed;
         var panel = new StackPanel { Spacing = 8 };
         panel.Children.Add(Badge(ok: false));
         panel.Children.Add(T(title, "title"));
