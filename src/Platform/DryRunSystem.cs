@@ -184,7 +184,7 @@ public sealed class DryRunSystem : ISystem
         // Loaded entries merge over, and replace, existing keys. Strings come back as strings and
         // numbers as int. Arrays and other values come back as their JSON text, so string[] and
         // byte[] do not survive a round trip.
-        foreach (var p in state.Registry) Registry[p.Key] = p.Value.ToDictionary(v => v.Key, v => (object?)Unbox(v.Value));
+        foreach (var p in state.Registry) Registry[p.Key] = p.Value.ToDictionary(v => v.Key, v => Unbox(v.Value));
         foreach (var t in state.Tasks) Tasks.Add(t);
         foreach (var u in state.Users) Users[u.Key] = u.Value;
     }

@@ -25,6 +25,7 @@ public sealed class SetupWindow : Window
 
     private readonly SetupContext _ctx;
     private readonly ContentControl _body = new();
+    // Kept so the advanced expander can scroll the body to its end.
     private ScrollViewer _scroll = null!;
     private readonly StackPanel _buttons = new()
     {
@@ -59,15 +60,13 @@ public sealed class SetupWindow : Window
         _body.Margin = new Thickness(40, 20, 40, 16);
         // Horizontal scrolling is disabled so long text wraps to the window width instead of
         // scrolling sideways.
-        var scroll = new ScrollViewer
+        _scroll = new ScrollViewer
         {
             Content = _body,
             [Grid.RowProperty] = 1,
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
         };
-        // Kept so the advanced expander can scroll the body to its end.
-        _scroll = scroll;
-        root.Children.Add(scroll);
+        root.Children.Add(_scroll);
         root.Children.Add(Footer());
         Content = root;
         // While an install or uninstall is running, closing the window is refused. This covers the
@@ -350,9 +349,8 @@ public sealed class SetupWindow : Window
     /// </summary>
     private static Control Option(string title, string hint, bool isChecked, out CheckBox box)
     {
-        var cb = new CheckBox { IsChecked = isChecked, VerticalContentAlignment = VerticalAlignment.Top };
-        box = cb;
-        cb.Content = new StackPanel
+        box = new CheckBox { IsChecked = isChecked, VerticalContentAlignment = VerticalAlignment.Top };
+        box.Content = new StackPanel
         {
             Spacing = 2,
             MaxWidth = 510,
@@ -371,7 +369,7 @@ public sealed class SetupWindow : Window
                 },
             },
         };
-        return cb;
+        return box;
     }
 
     // ---- progress & results -------------------------------------------
