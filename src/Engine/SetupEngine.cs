@@ -141,9 +141,9 @@ public sealed class SetupEngine
         Directory.CreateDirectory(_layout.AppRoot);
         // The player goes first to a sibling folder under AppRoot and only then into its version
         // folder; both moves stay on the same volume under AppRoot.
-        var media = Path.Combine(_layout.AppRoot, ".staging-" + version.ToString(CultureInfo.InvariantCulture));
-        FileOps.ReplaceDir(Path.Combine(staging, "player"), media, _sys);
-        FileOps.ReplaceDir(media, _layout.VersionDir(version), _sys);
+        var playerStaging = Path.Combine(_layout.AppRoot, ".staging-" + version.ToString(CultureInfo.InvariantCulture));
+        FileOps.ReplaceDir(Path.Combine(staging, "player"), playerStaging, _sys);
+        FileOps.ReplaceDir(playerStaging, _layout.VersionDir(version), _sys);
         _log.Info("player -> " + _layout.VersionDir(version));
         // The whole staging root is removed, not just this version's subfolder, so leftovers from
         // earlier runs go too.

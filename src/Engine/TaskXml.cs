@@ -94,7 +94,7 @@ public static class TaskXml
         // StartBoundary is midnight of today's local date, so the 6-hour repetition fires at
         // 00:00, 06:00, 12:00 and 18:00.
         var start = today.Date.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
-        var body = $"""
+        var triggers = $"""
                 <BootTrigger>
                   <Enabled>true</Enabled>
                   <Delay>PT2M</Delay>
@@ -134,7 +134,7 @@ public static class TaskXml
             """;
         return Wrap(
             description: "SELBEDEX: resync clock at boot and every 6 hours (CYROTRA)",
-            triggers: body,
+            triggers: triggers,
             principal: principal,
             settings: settings,
             actions: actions);
