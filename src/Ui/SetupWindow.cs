@@ -26,7 +26,7 @@ public sealed class SetupWindow : Window
     private readonly SetupContext _ctx;
     private readonly ContentControl _body = new();
     // Kept so the advanced expander can scroll the body to its end.
-    private ScrollViewer _scroll = null!;
+    private readonly ScrollViewer _scroll;
     private readonly StackPanel _buttons = new()
     {
         Orientation = Orientation.Horizontal,
